@@ -28,7 +28,6 @@ if (args.Length > 2)
 while (true)
 {
     module.Tick(null, EventArgs.Empty);
-    Console.WriteLine($"-- {DateTime.Now:T}");
     foreach (var item in store.Get<StockCheckItem>())
     {
         Console.WriteLine($"{item.VendorProductId}  {item.Descripton}  {item.LastPrice:0.00}  " +
