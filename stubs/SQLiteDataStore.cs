@@ -57,12 +57,11 @@ namespace ModuleShared
                 var childType = list.PropertyType.GetGenericArguments()[0];
                 var key = childType.GetProperties()
                     .First(p => p.GetCustomAttribute<ForeignKeyAttribute>()?.ForeignType == type);
-                var children = GetAll(childType);
+                var childrenByParent = GetAll(childType).ToLookup(key.GetValue);
                 foreach (var row in rows)
                 {
-                    var id = mapping.PK.GetValue(row);
                     var items = (IList)Activator.CreateInstance(list.PropertyType);
-                    foreach (var child in children.Where(c => Equals(key.GetValue(c), id)))
+                    foreach (var child in childrenByParent[mapping.PK.GetValue(row)])
                     {
                         items.Add(child);
                     }
