@@ -20,7 +20,7 @@ namespace ProductStockCheckerModule
         public override string ModuleAuthor => "CaldaNix Limited";
         public string BaseDirectory { get; set; }
 
-        public AppWrapper() : base((ILogger)null)
+        public AppWrapper() : base(null)
         {
         }
 
@@ -239,7 +239,7 @@ namespace ProductStockCheckerModule
 
         private void ProcessChanges(IEnumerable<StockCheckHistory> changes)
         {
-            foreach (var e in changes.Where(c => c.Event != 0))
+            foreach (var e in changes.Where(c => c.Event != HistoryEvent.NoChange))
             {
                 StockStatusChange?.InvokeSafe(this, new EventArgs<StockCheckHistory>(e));
             }
